@@ -41,6 +41,7 @@ namespace PRUpdater
             foreach (Process proc in polyroam)
             {
                 proc.Kill();
+                proc.WaitForExit();
             }
             Thread.Sleep(1000);
 
