@@ -21,9 +21,9 @@ namespace PRUpdater
 
         private void RunUpdates()
         {
-            string steamPath = GetSteamPath();
+            string polyRoamPath = GetPolyRoamPath();
 
-            if (steamPath == null)
+            if (polyRoamPath == null)
             {
                 MessageBox.Show("An error occurred while updating PRLoader.");
                 Environment.Exit(1);
@@ -45,7 +45,7 @@ namespace PRUpdater
             }
             Thread.Sleep(1000);
 
-            string prLoader = Path.Combine(Path.Combine(steamPath, "PolyRoam_Data", "Managed"), "PRLoader.dll");
+            string prLoader = Path.Combine(Path.Combine(polyRoamPath, "PolyRoam_Data", "Managed"), "PRLoader.dll");
             string tmpPrLoader = Path.Combine(ModLoaderAssetsPath, "PRLoader.dll");
             string oldVersion = null;
             string newVersion = null;
@@ -96,7 +96,7 @@ namespace PRUpdater
             Environment.Exit(0);
         }
 
-        private string GetSteamPath()
+        private string GetPolyRoamPath()
         {
             string steamPath = (string)Registry.GetValue("HKEY_LOCAL_MACHINE\\SOFTWARE\\Wow6432Node\\Valve\\Steam", "InstallPath", @"C:\Program Files (x86)\Steam") ?? @"C:\Program Files (x86)\Steam";
             string vdfPath = Path.Combine(steamPath, @"steamapps\libraryfolders.vdf");
